@@ -10,7 +10,7 @@ namespace EMM.AndroidDPC.Platforms.Android.Services;
     Name = "com.velreria.dpc.DpcKeepAliveService",
     Enabled = true,
     Exported = false,
-    ForegroundServiceType = global::Android.Content.PM.ForegroundService.DataSync)]
+    ForegroundServiceType = global::Android.Content.PM.ForegroundService.TypeDataSync)]
 public class DpcKeepAliveService : global::Android.App.Service
 {
     private const string ChannelId = "emm_dpc_keepalive";

@@ -1,5 +1,6 @@
 using Android.App;
 using Android.Content;
+using EMM.AndroidDPC.Platforms.Android.Receivers;
 using EMM.AndroidDPC.Services;
 
 namespace EMM.AndroidDPC.Platforms.Android.Services;
@@ -8,7 +9,7 @@ namespace EMM.AndroidDPC.Platforms.Android.Services;
     Name = "com.velreria.dpc.ProvisioningFinalizeService",
     Enabled = true,
     Exported = false,
-    ForegroundServiceType = global::Android.Content.PM.ForegroundService.DataSync)]
+    ForegroundServiceType = global::Android.Content.PM.ForegroundService.TypeDataSync)]
 public class ProvisioningFinalizeService : global::Android.App.Service
 {
     private const string ChannelId = "emm_dpc_provisioning";
@@ -77,7 +78,7 @@ public class ProvisioningFinalizeService : global::Android.App.Service
 
     private void TryLaunchProtectedScreen()
     {
-        var launchIntent = new Intent(this, typeof(DebugLauncherActivity));
+        var launchIntent = new Intent(this, typeof(MainActivity));
         launchIntent.AddFlags(
             ActivityFlags.NewTask |
             ActivityFlags.SingleTop |

@@ -1,0 +1,60 @@
+// Stand-in for Mono.Android's Android.OS types: Build facts the host sets, bundles and the parcel/binder interfaces.
+namespace Android.OS;
+
+public enum BuildVersionCodes { M = 23, O = 26, P = 28, Q = 29, R = 30, S = 31, Tiramisu = 33, UpsideDownCake = 34 }
+
+public class Build : Java.Lang.Object
+{
+    public static string? Manufacturer { get; internal set; }
+    public static string? Model { get; internal set; }
+
+    public class VERSION : Java.Lang.Object
+    {
+        public static BuildVersionCodes SdkInt { get; internal set; }
+        public static string? Release { get; internal set; }
+    }
+}
+
+public interface IParcelable
+{
+}
+
+public interface IBinder
+{
+}
+
+public abstract class BaseBundle : Java.Lang.Object
+{
+    internal readonly Dictionary<string, object?> Map = new();
+    private protected BaseBundle() { }
+    private object? Raw(string? key) => Map.GetValueOrDefault(key ?? "");
+    public bool ContainsKey(string? key) => Map.ContainsKey(key ?? "");
+    public ICollection<string>? KeySet() => Map.Keys.ToList();
+
+    public Java.Lang.Object? Get(string? key) => Raw(key) switch
+    {
+        null => null,
+        Java.Lang.Object o => o,
+        bool b => new Java.Lang.String(b ? "true" : "false"),
+        var v => new Java.Lang.String(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)!),
+    };
+
+    public void PutString(string? key, string? value) => Map[key ?? ""] = value;
+    public string? GetString(string? key) => Raw(key) as string;
+    public string? GetString(string? key, string? defaultValue) => Raw(key) as string ?? defaultValue;
+    public void PutBoolean(string? key, bool value) => Map[key ?? ""] = value;
+    public bool GetBoolean(string? key, bool defaultValue) => Raw(key) is bool b ? b : defaultValue;
+    public int GetInt(string? key, int defaultValue) => Raw(key) is int i ? i : defaultValue;
+    public long GetLong(string? key, long defaultValue) => Raw(key) switch { long l => l, int i => i, _ => defaultValue };
+}
+
+public sealed class Bundle : BaseBundle, IParcelable
+{
+    public Bundle() { }
+}
+
+public sealed class PersistableBundle : BaseBundle, IParcelable
+{
+    public PersistableBundle() { }
+    public override string ToString() => "PersistableBundle[{" + string.Join(", ", Map.Select(kv => kv.Key + "=" + Get(kv.Key))) + "}]";
+}
