@@ -72,7 +72,6 @@ public static class Device
             (_appAssembly, PackageName, Application, Assets, NetworkOperatorName) = (null, null, null, null, null);
         }
         SetBuild(34, "Generic", "Android Stand-in", "14");
-        Firebase.FirebaseApp.Reset();
         SystemState.Reset();
         Touch();
     }

@@ -1,4 +1,4 @@
-// Stand-in for the Firebase binding's FirebaseApp and FirebaseOptions (set up per device boot; no generated config resources).
+// Stand-in for the Firebase binding's FirebaseApp and FirebaseOptions (set up once per process, like the app's own statics; no generated config resources).
 using Android.Content;
 using AndroidStandIn;
 
@@ -33,8 +33,6 @@ public class FirebaseApp : Java.Lang.Object
             return _default = new FirebaseApp(options);
         }
     }
-
-    internal static void Reset() { lock (_gate) _default = null; }
 }
 
 public sealed class FirebaseOptions : Java.Lang.Object
