@@ -44,11 +44,6 @@ public sealed class BackendServer
         return server;
     }
 
-    public void QueueCommand(DeviceCommandDto command)
-    {
-        lock (_gate) _commands.Add(command);
-    }
-
     // Queues a command as the backend's dealer screen would: amount, due date and dealer from the enrolment record.
     public DeviceCommandDto QueueCommand(string deviceEnrollmentId, string commandType)
     {
@@ -68,7 +63,7 @@ public sealed class BackendServer
             RetailerName = (string?)record?["retailerName"] ?? "",
             RetailerPhone = (string?)record?["retailerPhone"] ?? ""
         };
-        QueueCommand(command);
+        lock (_gate) _commands.Add(command);
         return command;
     }
 

@@ -42,7 +42,6 @@ public static class Device
     private static readonly List<string> _toasts = new(), _logs = new();
     private static readonly List<AlertDialogInfo> _dialogs = new();
     private static readonly List<Intent> _sent = new();
-    private static readonly List<Exception> _crashes = new();
     private static readonly Dictionary<string, System.Type> _components = new();
     private static Assembly? _appAssembly;
     private static string _dataFolder = Path.Combine(Path.GetTempPath(), "android-standin");
@@ -68,7 +67,7 @@ public static class Device
             Directory.CreateDirectory(_dataFolder);
             _activities.Clear(); _services.Clear(); _registered.Clear(); _pendingIntents.Clear(); _alarms.Clear();
             _channels.Clear(); _notifications.Clear(); _prefs.Clear(); _pendingResults.Clear(); _toasts.Clear(); _logs.Clear();
-            _dialogs.Clear(); _sent.Clear(); _crashes.Clear(); _components.Clear(); GrantedPermissions.Clear(); Sims.Clear();
+            _dialogs.Clear(); _sent.Clear(); _components.Clear(); GrantedPermissions.Clear(); Sims.Clear();
             (_appAssembly, PackageName, Application, Assets, NetworkOperatorName) = (null, null, null, null, null);
         }
         SetBuild(34, "Generic", "Android Stand-in", "14");
@@ -98,7 +97,6 @@ public static class Device
     }
 
     public static void StartApp() => Run(() => EnsureProcess());
-    public static void Start() => StartApp();
 
     internal static Context EnsureProcess()
     {
@@ -211,7 +209,6 @@ public static class Device
     public static IReadOnlyList<AlertDialogInfo> Dialogs => Snapshot(_dialogs);
     public static IReadOnlyList<Intent> SentIntents => Snapshot(_sent);
     public static IReadOnlyList<string> Logs => Snapshot(_logs);
-    public static IReadOnlyList<Exception> Crashes => Snapshot(_crashes);
     private static List<T> Snapshot<T>(List<T> list) { lock (_gate) return list.ToList(); }
 
     public static IReadOnlyList<PostedNotification> Notifications
@@ -338,7 +335,6 @@ public static class Device
     private static void Crash(Exception e)
     {
         if (e is TargetInvocationException { InnerException: { } inner }) e = inner;
-        lock (_gate) _crashes.Add(e);
         AddLog('E', "AndroidRuntime", "FATAL EXCEPTION: main\n" + e);
     }
 
