@@ -121,8 +121,6 @@ public class Intent : Java.Lang.Object, IParcelable
     public virtual Intent PutExtra(string? name, IParcelable? value) => Put(name, value);
     public virtual string? GetStringExtra(string? name) => ExtrasMap.GetString(name);
     public virtual bool GetBooleanExtra(string? name, bool defaultValue) => ExtrasMap.GetBoolean(name, defaultValue);
-    public virtual int GetIntExtra(string? name, int defaultValue) => ExtrasMap.GetInt(name, defaultValue);
-    public virtual long GetLongExtra(string? name, long defaultValue) => ExtrasMap.GetLong(name, defaultValue);
     public virtual Java.Lang.Object? GetParcelableExtra(string? name) => ExtrasMap.Map.GetValueOrDefault(name ?? "") as Java.Lang.Object;
 
     public virtual bool FilterEquals(Intent? other) => other is not null && other.Action == Action
@@ -177,21 +175,13 @@ public sealed class BroadcastReceiverAttribute : Attribute
 public interface ISharedPreferences
 {
     ISharedPreferencesEditor? Edit();
-    bool Contains(string? key);
     string? GetString(string? key, string? defValue);
-    bool GetBoolean(string? key, bool defValue);
-    int GetInt(string? key, int defValue);
-    long GetLong(string? key, long defValue);
 }
 
 public interface ISharedPreferencesEditor
 {
     ISharedPreferencesEditor? PutString(string? key, string? value);
-    ISharedPreferencesEditor? PutBoolean(string? key, bool value);
-    ISharedPreferencesEditor? PutInt(string? key, int value);
-    ISharedPreferencesEditor? PutLong(string? key, long value);
     ISharedPreferencesEditor? Remove(string? key);
-    ISharedPreferencesEditor? Clear();
     bool Commit();
     void Apply();
 }
@@ -208,11 +198,7 @@ internal sealed class SharedPreferences(string path) : Java.Lang.Object, IShared
     }
 
     public ISharedPreferencesEditor? Edit() => new Editor(this);
-    public bool Contains(string? key) { lock (_values) return _values.ContainsKey(key ?? ""); }
     public string? GetString(string? key, string? defValue) => Get(key, defValue);
-    public bool GetBoolean(string? key, bool defValue) => Get(key, defValue);
-    public int GetInt(string? key, int defValue) => Get(key, defValue);
-    public long GetLong(string? key, long defValue) => Get(key, defValue);
 
     private sealed class Editor(SharedPreferences prefs) : Java.Lang.Object, ISharedPreferencesEditor
     {
@@ -220,11 +206,7 @@ internal sealed class SharedPreferences(string path) : Java.Lang.Object, IShared
         private Editor Change(Action<JsonObject> change) { _changes.Add(change); return this; }
         private Editor Set<T>(string? key, T value) => Change(o => o[key ?? ""] = value is null ? null : JsonValue.Create(value));
         public ISharedPreferencesEditor? PutString(string? key, string? value) => value is null ? Remove(key) : Set(key, value);
-        public ISharedPreferencesEditor? PutBoolean(string? key, bool value) => Set(key, value);
-        public ISharedPreferencesEditor? PutInt(string? key, int value) => Set(key, value);
-        public ISharedPreferencesEditor? PutLong(string? key, long value) => Set(key, value);
         public ISharedPreferencesEditor? Remove(string? key) => Change(o => o.Remove(key ?? ""));
-        public ISharedPreferencesEditor? Clear() { _changes.Insert(0, o => o.Clear()); return this; }
         public void Apply() => Commit();
 
         public bool Commit()

@@ -44,8 +44,6 @@ public abstract class BaseBundle : Java.Lang.Object
     public string? GetString(string? key, string? defaultValue) => Raw(key) as string ?? defaultValue;
     public void PutBoolean(string? key, bool value) => Map[key ?? ""] = value;
     public bool GetBoolean(string? key, bool defaultValue) => Raw(key) is bool b ? b : defaultValue;
-    public int GetInt(string? key, int defaultValue) => Raw(key) is int i ? i : defaultValue;
-    public long GetLong(string? key, long defaultValue) => Raw(key) switch { long l => l, int i => i, _ => defaultValue };
 }
 
 public sealed class Bundle : BaseBundle, IParcelable

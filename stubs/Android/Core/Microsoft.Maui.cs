@@ -10,7 +10,6 @@ namespace Microsoft.Maui;
 public abstract class MauiApplication : Android.App.Application, IPlatformApplication
 {
     protected MauiApplication(IntPtr handle, JniHandleOwnership ownership) : base(handle, ownership) { }
-    public static MauiApplication Current { get; private set; } = null!;
     public IServiceProvider Services { get; protected set; } = null!;
     public IApplication Application { get; protected set; } = null!;
     protected abstract MauiApp CreateMauiApp();
@@ -18,7 +17,6 @@ public abstract class MauiApplication : Android.App.Application, IPlatformApplic
     public override void OnCreate()
     {
         AndroidStandIn.MauiSupport.Install();
-        Current = this;
         Services = CreateMauiApp().Services;
         IPlatformApplication.Current = this;
         Application = Services.GetRequiredService<IApplication>();

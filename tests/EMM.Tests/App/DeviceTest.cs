@@ -27,7 +27,7 @@ public abstract class DeviceTest : IAsyncLifetime
         MainActivity.ConsumeCompleteProvisioningRegistrationFlag();
         MainActivity.ConsumeProvisioningSuccessMessageFlag();
         Device.Boot(Path.Combine(Path.GetTempPath(), "emm-tests", Guid.NewGuid().ToString("N")));
-        Device.Install(typeof(MainApplication).Assembly, Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml"));
+        InstallApp();
         Device.StartApp();
         Device.LaunchMainActivity();
         Device.WaitIdle();
@@ -38,6 +38,9 @@ public abstract class DeviceTest : IAsyncLifetime
         Device.WaitIdle();
         await Backend.StopAsync();
     }
+
+    protected static void InstallApp()
+        => Device.Install(typeof(MainApplication).Assembly, Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml"));
 
     // Provisioning as the shell does it: the admin extras carry the token, the enrolment id and the backend's URL.
     protected void Provision(string token = "TOKEN-001", string enrollmentId = "DEV-001")

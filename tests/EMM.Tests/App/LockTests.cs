@@ -85,7 +85,7 @@ public class LockTests : DeviceTest
         if (locked) Lock(); else Provision();
         var (owner, admins, grants, reports) = (SystemState.DeviceOwnerPackage, SystemState.ActiveAdmins.ToList(), Device.GrantedPermissions.ToList(), Backend.Reports.Count);
         Device.Boot(Device.DataFolder);
-        Device.Install(typeof(MainApplication).Assembly, Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml"));
+        InstallApp();
         SystemState.DeviceOwnerPackage = owner;
         SystemState.ActiveAdmins.UnionWith(admins);
         Device.GrantedPermissions.UnionWith(grants);
