@@ -43,9 +43,15 @@ public class App : Application
 
             if (MainActivity.ConsumeCompleteProvisioningRegistrationFlag())
             {
-                await CompleteProvisioningRegistrationAsync();
-                if (Windows.Count > 0 && Windows[0].Page is Views.ManagedRootPage root)
-                    await root.RefreshAsync();
+                try
+                {
+                    await CompleteProvisioningRegistrationAsync();
+                }
+                finally
+                {
+                    if (Windows.Count > 0 && Windows[0].Page is Views.ManagedRootPage root)
+                        await root.RefreshAsync();
+                }
             }
 
             if (MainActivity.ConsumeProvisioningSuccessMessageFlag() && Windows.Count > 0 && Windows[0].Page is { } page)

@@ -27,4 +27,14 @@ public class StartAndProvisioningTests : DeviceTest
         var debugCopy = Device.Application!.GetSharedPreferences("emm_provisioning_debug", Android.Content.FileCreationMode.Private);
         Assert.Contains("TOKEN-001", debugCopy!.GetString("admin_extras_json", null));
     }
+
+    [Fact]
+    public void Provisioning_that_the_backend_refuses_leaves_the_enrolment_unsaved_and_refreshes_the_root_page()
+    {
+        Provision("TOKEN-404", "DEV-404");
+
+        WaitFor(() => Screen.Contains("Device owner: Yes"), "the root page shows the device owner");
+        Assert.Contains("Enrollment: not enrolled", Screen);
+        Assert.False(Reported("register"));
+    }
 }
