@@ -48,19 +48,18 @@ public class Activity : ContextThemeWrapper
 
 public class Application : ContextWrapper
 {
-    public Application() { }
     protected Application(IntPtr javaReference, JniHandleOwnership transfer) { }
     public static Context Context => Device.EnsureProcess();
     public virtual void OnCreate() { }
 }
 
 [Flags]
-public enum StartCommandFlags { Redelivery = 1, Retry = 2 }
+public enum StartCommandFlags { }
 
 [Flags]
-public enum StartCommandResult { StickyCompatibility = 0, Sticky = 1, NotSticky = 2, RedeliverIntent = 3 }
+public enum StartCommandResult { Sticky = 1, NotSticky = 2 }
 
-public enum StopForegroundFlags { Remove = 1, Detach = 2 }
+public enum StopForegroundFlags { Remove = 1 }
 
 public abstract class Service : ContextWrapper
 {
@@ -127,7 +126,7 @@ public sealed class IntentFilterAttribute : Attribute
     public int Priority { get; set; }
 }
 
-public enum AlarmType { RtcWakeup = 0, Rtc = 1 }
+public enum AlarmType { RtcWakeup = 0 }
 
 public class AlarmManager : Java.Lang.Object
 {
@@ -173,7 +172,7 @@ public class Notification : Java.Lang.Object, IParcelable
     }
 }
 
-public enum NotificationImportance { None = 0, Min = 1, Low = 2, Default = 3, High = 4 }
+public enum NotificationImportance { Low = 2, High = 4 }
 
 public sealed class NotificationChannel : Java.Lang.Object, IParcelable
 {

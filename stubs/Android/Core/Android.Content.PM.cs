@@ -7,6 +7,6 @@ public enum ConfigChanges { Orientation = 128, ScreenLayout = 256, UiMode = 512,
 [Flags]
 public enum ForegroundService { TypeDataSync = 1 }
 
-public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2, SingleInstance = 3 }
+public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2 }
 
 public enum Permission { Denied = -1, Granted = 0 }

@@ -14,7 +14,7 @@ public enum ActivityFlags { ClearTop = 67108864, NewTask = 268435456, SingleTop 
 public enum FileCreationMode { Private = 0 }
 
 [Flags]
-public enum ReceiverFlags { Exported = 2, NotExported = 4 }
+public enum ReceiverFlags { NotExported = 4 }
 
 public abstract class Context : Java.Lang.Object
 {
@@ -72,14 +72,12 @@ public class ContentResolver : Java.Lang.Object
 public sealed class ComponentName : Java.Lang.Object, IParcelable
 {
     public ComponentName(string pkg, string cls) => (PackageName, ClassName) = (pkg, cls);
-    public ComponentName(Context pkg, string cls) : this(pkg.PackageName ?? "", cls) { }
     public ComponentName(Context pkg, Java.Lang.Class cls) : this(pkg.PackageName ?? "", cls.Name) { }
     public string PackageName { get; }
     public string ClassName { get; }
     public string? FlattenToString() => PackageName + "/" + ClassName;
     public override bool Equals(object? obj) => obj is ComponentName c && c.PackageName == PackageName && c.ClassName == ClassName;
     public override int GetHashCode() => HashCode.Combine(PackageName, ClassName);
-    public override string ToString() => "ComponentInfo{" + FlattenToString() + "}";
 }
 
 public class Intent : Java.Lang.Object, IParcelable
@@ -116,8 +114,6 @@ public class Intent : Java.Lang.Object, IParcelable
     private Intent Put(string? name, object? value) { ExtrasMap.Map[name ?? ""] = value; return this; }
     public virtual Intent PutExtra(string? name, string? value) => Put(name, value);
     public virtual Intent PutExtra(string? name, bool value) => Put(name, value);
-    public virtual Intent PutExtra(string? name, int value) => Put(name, value);
-    public virtual Intent PutExtra(string? name, long value) => Put(name, value);
     public virtual Intent PutExtra(string? name, IParcelable? value) => Put(name, value);
     public virtual string? GetStringExtra(string? name) => ExtrasMap.GetString(name);
     public virtual bool GetBooleanExtra(string? name, bool defaultValue) => ExtrasMap.GetBoolean(name, defaultValue);
@@ -182,7 +178,6 @@ public interface ISharedPreferencesEditor
 {
     ISharedPreferencesEditor? PutString(string? key, string? value);
     ISharedPreferencesEditor? Remove(string? key);
-    bool Commit();
     void Apply();
 }
 

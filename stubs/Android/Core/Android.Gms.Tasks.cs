@@ -5,7 +5,6 @@ public abstract class Task : Java.Lang.Object
 {
     public abstract bool IsComplete { get; }
     public abstract bool IsSuccessful { get; }
-    public abstract bool IsCanceled { get; }
     public abstract Java.Lang.Object? Result { get; }
     public abstract Java.Lang.Exception? Exception { get; }
 }
@@ -14,7 +13,6 @@ internal sealed class CompletedTask(Java.Lang.Object? result, Java.Lang.Exceptio
 {
     public override bool IsComplete => true;
     public override bool IsSuccessful => exception is null;
-    public override bool IsCanceled => false;
     public override Java.Lang.Object? Result => result;
     public override Java.Lang.Exception? Exception => exception;
 }

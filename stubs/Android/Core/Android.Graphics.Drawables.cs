@@ -16,7 +16,7 @@ public class GradientDrawable : Drawable
 
     public sealed class Orientation : Java.Lang.Enum
     {
-        private Orientation(string name) : base(name) { }
-        public static Orientation TlBr { get; } = new("TL_BR");
+        private Orientation() { }
+        public static Orientation TlBr { get; } = new();
     }
 }

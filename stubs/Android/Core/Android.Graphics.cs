@@ -19,17 +19,13 @@ public struct Color
             return new(unchecked((int)(hex.Length == 6 ? 0xFF000000 | v : v)));
         throw new Java.Lang.IllegalArgumentException("Unknown color");
     }
-
-    public override string ToString() => "#" + _argb.ToString("X8");
 }
 
-public enum TypefaceStyle { Normal = 0, Bold = 1, Italic = 2, BoldItalic = 3 }
+public enum TypefaceStyle { Normal = 0, Bold = 1 }
 
 public class Typeface : Java.Lang.Object
 {
-    private readonly TypefaceStyle _style;
-    private Typeface(TypefaceStyle style) => _style = style;
-    public static Typeface? Default { get; } = new(TypefaceStyle.Normal);
-    public static Typeface? DefaultBold { get; } = new(TypefaceStyle.Bold);
-    public override string ToString() => "Typeface " + _style;
+    private Typeface() { }
+    public static Typeface? Default { get; } = new();
+    public static Typeface? DefaultBold { get; } = new();
 }

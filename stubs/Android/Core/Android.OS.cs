@@ -1,7 +1,7 @@
 // Stand-in for Mono.Android's Android.OS types: Build facts the host sets, bundles and the parcel/binder interfaces.
 namespace Android.OS;
 
-public enum BuildVersionCodes { M = 23, O = 26, P = 28, Q = 29, R = 30, S = 31, Tiramisu = 33, UpsideDownCake = 34 }
+public enum BuildVersionCodes { M = 23 }
 
 public class Build : Java.Lang.Object
 {
@@ -28,7 +28,6 @@ public abstract class BaseBundle : Java.Lang.Object
     internal readonly Dictionary<string, object?> Map = new();
     private protected BaseBundle() { }
     private object? Raw(string? key) => Map.GetValueOrDefault(key ?? "");
-    public bool ContainsKey(string? key) => Map.ContainsKey(key ?? "");
     public ICollection<string>? KeySet() => Map.Keys.ToList();
 
     public Java.Lang.Object? Get(string? key) => Raw(key) switch
@@ -41,8 +40,6 @@ public abstract class BaseBundle : Java.Lang.Object
 
     public void PutString(string? key, string? value) => Map[key ?? ""] = value;
     public string? GetString(string? key) => Raw(key) as string;
-    public string? GetString(string? key, string? defaultValue) => Raw(key) as string ?? defaultValue;
-    public void PutBoolean(string? key, bool value) => Map[key ?? ""] = value;
     public bool GetBoolean(string? key, bool defaultValue) => Raw(key) is bool b ? b : defaultValue;
 }
 
@@ -54,5 +51,4 @@ public sealed class Bundle : BaseBundle, IParcelable
 public sealed class PersistableBundle : BaseBundle, IParcelable
 {
     public PersistableBundle() { }
-    public override string ToString() => "PersistableBundle[{" + string.Join(", ", Map.Select(kv => kv.Key + "=" + Get(kv.Key))) + "}]";
 }

@@ -1,4 +1,4 @@
 // Stand-in for Mono.Android's Android.Runtime.JniHandleOwnership (the application's constructor argument).
 namespace Android.Runtime;
 
-public enum JniHandleOwnership { DoNotTransfer = 0, TransferLocalRef = 1, TransferGlobalRef = 2 }
+public enum JniHandleOwnership { DoNotTransfer = 0 }

@@ -44,11 +44,6 @@ public class SubscriptionManager : Java.Lang.Object
             return Device.Sims.Select(s => new SubscriptionInfo(s)).ToList();
         }
     }
-
-    public virtual int ActiveSubscriptionInfoCount
-    {
-        get { TelephonyManager.RequirePhoneState("getActiveSubInfoCount"); return Device.Sims.Count; }
-    }
 }
 
 public class SubscriptionInfo : Java.Lang.Object

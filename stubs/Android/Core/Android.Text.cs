@@ -2,13 +2,13 @@
 namespace Android.Text;
 
 [Flags]
-public enum InputTypes { ClassText = 1, ClassNumber = 2 }
+public enum InputTypes { ClassNumber = 2 }
 
 public class TextUtils : Java.Lang.Object
 {
     public sealed class TruncateAt : Java.Lang.Enum
     {
-        private TruncateAt(string name) : base(name) { }
-        public static TruncateAt End { get; } = new("END");
+        private TruncateAt() { }
+        public static TruncateAt End { get; } = new();
     }
 }

@@ -3,7 +3,7 @@ using AndroidStandIn;
 
 namespace Android.Util;
 
-public enum ComplexUnitType { Px = 0, Dip = 1, Sp = 2 }
+public enum ComplexUnitType { Px = 0, Dip = 1 }
 
 public class DisplayMetrics : Java.Lang.Object
 {
@@ -18,7 +18,6 @@ public class TypedValue : Java.Lang.Object
 
 public sealed class Log : Java.Lang.Object
 {
-    public static int Debug(string? tag, string msg) => Device.AddLog('D', tag, msg);
     public static int Info(string? tag, string msg) => Device.AddLog('I', tag, msg);
     public static int Warn(string? tag, string msg) => Device.AddLog('W', tag, msg);
     public static int Error(string? tag, string msg) => Device.AddLog('E', tag, msg);

@@ -5,7 +5,7 @@ using Android.Graphics.Drawables;
 
 namespace Android.Views;
 
-public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
+public enum ViewStates { Visible = 0 }
 
 [Flags]
 public enum WindowManagerFlags { KeepScreenOn = 128, Fullscreen = 1024, ShowWhenLocked = 524288, TurnScreenOn = 2097152 }

@@ -19,12 +19,11 @@ namespace AndroidStandIn;
 public sealed record SimCard(string? Number = null, string? CarrierName = null, string? IccId = null, string? Operator = null,
     string? CountryIso = null, string? DisplayName = null, int SubscriptionId = 1, int SlotIndex = 0);
 
-public sealed record PostedNotification(int Id, string? ChannelId, string? Title, string? Text, string? BigText, bool Ongoing,
-    IReadOnlyList<string?> Actions, PendingIntent? ContentIntent);
+public sealed record PostedNotification(int Id, string? Title, string? Text, string? BigText, bool Ongoing, IReadOnlyList<string?> Actions);
 
 public sealed record AlertDialogInfo(string? Title, string? Message, string? Accept, string? Cancel);
 
-public sealed record AlarmInfo(AlarmType Type, long TriggerAtMillis, PendingIntent Operation);
+public sealed record AlarmInfo(long TriggerAtMillis, PendingIntent Operation);
 
 public static class Device
 {
@@ -208,7 +207,6 @@ public static class Device
     public static IReadOnlyList<string> Toasts => Snapshot(_toasts);
     public static IReadOnlyList<AlertDialogInfo> Dialogs => Snapshot(_dialogs);
     public static IReadOnlyList<Intent> SentIntents => Snapshot(_sent);
-    public static IReadOnlyList<string> Logs => Snapshot(_logs);
     private static List<T> Snapshot<T>(List<T> list) { lock (_gate) return list.ToList(); }
 
     public static IReadOnlyList<PostedNotification> Notifications
@@ -216,8 +214,8 @@ public static class Device
         get
         {
             lock (_gate)
-                return _notifications.Select(kv => new PostedNotification(kv.Key, kv.Value.ChannelId, kv.Value.Title, kv.Value.Text,
-                    kv.Value.BigText, kv.Value.Ongoing, kv.Value.Actions.Select(a => a.Title).ToList(), kv.Value.ContentIntent)).ToList();
+                return _notifications.Select(kv => new PostedNotification(kv.Key, kv.Value.Title, kv.Value.Text, kv.Value.BigText,
+                    kv.Value.Ongoing, kv.Value.Actions.Select(a => a.Title).ToList())).ToList();
         }
     }
 
@@ -553,7 +551,7 @@ public static class Device
     internal static void SetAlarm(AlarmType type, long triggerAtMillis, PendingIntent operation)
     {
         ArgumentNullException.ThrowIfNull(operation);
-        lock (_gate) _alarms[operation] = new AlarmInfo(type, triggerAtMillis, operation);
+        lock (_gate) _alarms[operation] = new AlarmInfo(triggerAtMillis, operation);
         Touch();
     }
 

@@ -12,9 +12,7 @@ public sealed class String(string value) : Object
 
 public abstract class Enum : Object
 {
-    private readonly string _name;
-    private protected Enum(string name) => _name = name;
-    public override string ToString() => _name;
+    private protected Enum() { }
 }
 
 public sealed class Class : Object

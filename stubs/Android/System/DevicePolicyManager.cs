@@ -160,9 +160,9 @@ public sealed class FactoryResetProtectionPolicy : Java.Lang.Object
     }
 }
 
-public enum PasswordQuality { Unspecified = 0, Something = 65536, Numeric = 131072, Alphanumeric = 327680 }
+public enum PasswordQuality { Unspecified = 0 }
 
-public enum PermissionGrantState { Default = 0, Granted = 1, Denied = 2 }
+public enum PermissionGrantState { Granted = 1, Denied = 2 }
 
 [Flags]
 public enum KeyguardDisabledFeatures { None = 0, SecureNotifications = 4, UnredactedNotifications = 8 }

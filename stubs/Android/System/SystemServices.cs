@@ -68,8 +68,8 @@ namespace Android.Graphics
 
         public sealed class Config : Java.Lang.Enum
         {
-            private Config(string name) : base(name) { }
-            public static Config Argb8888 { get; } = new("ARGB_8888");
+            private Config() { }
+            public static Config Argb8888 { get; } = new();
         }
     }
 
@@ -126,7 +126,7 @@ namespace Android.Locations
 
 namespace Android.Net
 {
-    public enum TransportType { Cellular = 0, Wifi = 1, Bluetooth = 2, Ethernet = 3, Vpn = 4 }
+    public enum TransportType { Cellular = 0, Wifi = 1, Ethernet = 3 }
 
     public sealed class Network : Java.Lang.Object
     {
