@@ -44,7 +44,7 @@ public abstract class Context : Java.Lang.Object
     public virtual void StartActivity(Intent? intent) => Device.StartActivity(this, intent ?? throw new ArgumentNullException(nameof(intent)));
     public virtual ComponentName? StartService(Intent? service) => Device.StartService(service);
     public virtual ComponentName? StartForegroundService(Intent? service) => Device.StartService(service);
-    public virtual void SendBroadcast(Intent? intent) => Device.SendBroadcast(intent ?? throw new ArgumentNullException(nameof(intent)));
+    public virtual void SendBroadcast(Intent? intent) => Device.SendBroadcast(intent ?? throw new ArgumentNullException(nameof(intent)), PackageName);
 
     public virtual Permission CheckSelfPermission(string permission)
         => Device.GrantedPermissions.Contains(permission) ? Permission.Granted : Permission.Denied;
@@ -53,7 +53,14 @@ public abstract class Context : Java.Lang.Object
 
     public Intent? RegisterReceiver(BroadcastReceiver? receiver, IntentFilter? filter, ReceiverFlags flags)
     {
-        Device.RegisterReceiver(this, receiver, filter);
+        Device.RegisterReceiver(this, receiver, filter, !flags.HasFlag(ReceiverFlags.NotExported), null);
+        return null;
+    }
+
+    // Only senders that hold broadcastPermission reach the receiver; it runs on the main thread whatever the scheduler.
+    public virtual Intent? RegisterReceiver(BroadcastReceiver? receiver, IntentFilter? filter, string? broadcastPermission, Handler? scheduler)
+    {
+        Device.RegisterReceiver(this, receiver, filter, true, broadcastPermission);
         return null;
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for Mono.Android's Android.OS types: Build facts the host sets, bundles and the parcel/binder interfaces.
+// Stand-in for Mono.Android's Android.OS types: Build facts the host sets, bundles, Handler and the parcel/binder interfaces.
 namespace Android.OS;
 
 public enum BuildVersionCodes { M = 23 }
@@ -13,6 +13,10 @@ public class Build : Java.Lang.Object
         public static BuildVersionCodes SdkInt { get; internal set; }
         public static string? Release { get; internal set; }
     }
+}
+
+public class Handler : Java.Lang.Object
+{
 }
 
 public interface IParcelable

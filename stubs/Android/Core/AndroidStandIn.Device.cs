@@ -31,7 +31,7 @@ public static class Device
     private static readonly MainLooper _looper = new();
     private static readonly List<Activity> _activities = new();
     private static readonly Dictionary<System.Type, Service> _services = new();
-    private static readonly List<(BroadcastReceiver Receiver, IntentFilter Filter, Context Context)> _registered = new();
+    private static readonly List<(BroadcastReceiver Receiver, IntentFilter Filter, Context Context, bool Exported, string? Permission)> _registered = new();
     private static readonly List<PendingIntent> _pendingIntents = new();
     private static readonly Dictionary<PendingIntent, AlarmInfo> _alarms = new();
     private static readonly Dictionary<string, NotificationChannel> _channels = new();
@@ -43,6 +43,7 @@ public static class Device
     private static readonly List<Intent> _sent = new();
     private static readonly Dictionary<string, System.Type> _components = new();
     private static Assembly? _appAssembly;
+    private static HashSet<string?> _ownPermissions = new();
     private static string _dataFolder = Path.Combine(Path.GetTempPath(), "android-standin");
     private static long _version;
     public static string DataFolder => _dataFolder;
@@ -87,7 +88,12 @@ public static class Device
         lock (_gate)
         {
             _appAssembly = appAssembly;
-            PackageName = (string?)XDocument.Load(manifestPath).Root!.Attribute("package") ?? throw new InvalidDataException("No package in the manifest.");
+            var manifest = XDocument.Load(manifestPath).Root!;
+            PackageName = (string?)manifest.Attribute("package") ?? throw new InvalidDataException("No package in the manifest.");
+            // The permissions the app declares itself and uses are granted at install (same signer).
+            XName name = XName.Get("name", "http://schemas.android.com/apk/res/android");
+            _ownPermissions = manifest.Elements("permission").Select(e => (string?)e.Attribute(name))
+                .Intersect(manifest.Elements("uses-permission").Select(e => (string?)e.Attribute(name))).ToHashSet();
             Assets = new AssetManager(Path.Combine(Path.GetDirectoryName(appAssembly.Location)!, "Assets"));
             foreach (var t in appAssembly.GetTypes().Where(t => !t.IsAbstract && (typeof(Activity).IsAssignableFrom(t)
                          || typeof(Service).IsAssignableFrom(t) || typeof(BroadcastReceiver).IsAssignableFrom(t))))
@@ -130,7 +136,8 @@ public static class Device
         return ForegroundActivity;
     }
 
-    public static void SendBroadcast(Intent intent) => Run(() => SendBroadcast(intent, true));
+    // A broadcast from the system, or from the installed app with that package name.
+    public static void SendBroadcast(Intent intent, string? fromPackage = null) => Run(() => SendBroadcast(intent, true, fromPackage));
 
     public static void ProvisioningComplete(PersistableBundle adminExtras)
     {
@@ -475,27 +482,35 @@ public static class Device
         service.OnDestroy();
     }
 
-    internal static void SendBroadcast(Intent intent, bool fromPending = false)
+    internal static void SendBroadcast(Intent intent, bool fromPending, string? sender = null)
     {
         var copy = new Intent(intent);
         if (copy.Component is { } c && c.PackageName != PackageName || copy.Package is { } p && p != PackageName)
             SendToOtherApp(copy);
         else
-            Post(() => Deliver(copy));
+            Post(() => Deliver(copy, sender));
     }
 
-    private static void Deliver(Intent intent)
+    // The system reaches every receiver; the app its own, where it holds the permission they ask for;
+    // another app only exported receivers that ask for no permission (it holds none of this app's).
+    private static bool Reaches(string? sender, bool exported, string? permission)
+        => sender is null || (sender == PackageName ? permission is null || _ownPermissions.Contains(permission) : exported && permission is null);
+
+    private static bool Reaches(string? sender, System.Type receiver)
+        => receiver.GetCustomAttribute<BroadcastReceiverAttribute>() is var a && Reaches(sender, a?.Exported == true, a?.Permission);
+
+    private static void Deliver(Intent intent, string? sender)
     {
         var targets = new List<(BroadcastReceiver, Context)>();
-        if (Resolve(intent) is { } type)
+        if (Resolve(intent) is { } type && Reaches(sender, type))
             targets.Add(((BroadcastReceiver)Activator.CreateInstance(type)!, EnsureProcess()));
         else if (intent.Component is null)
         {
             lock (_gate)
-                targets.AddRange(_registered.Where(r => r.Filter.HasAction(intent.Action)).Select(r => (r.Receiver, r.Context)));
+                targets.AddRange(_registered.Where(r => r.Filter.HasAction(intent.Action) && Reaches(sender, r.Exported, r.Permission)).Select(r => (r.Receiver, r.Context)));
             foreach (var t in Components<BroadcastReceiver>()
                          .Select(t => (Type: t, Filter: t.GetCustomAttributes<IntentFilterAttribute>().FirstOrDefault(f => f.Actions.Contains(intent.Action))))
-                         .Where(x => x.Filter is not null).OrderByDescending(x => x.Filter!.Priority))
+                         .Where(x => x.Filter is not null && Reaches(sender, x.Type)).OrderByDescending(x => x.Filter!.Priority))
                 targets.Add(((BroadcastReceiver)Activator.CreateInstance(t.Type)!, EnsureProcess()));
         }
         Touch();
@@ -503,10 +518,10 @@ public static class Device
             Guard(() => receiver.OnReceive(context, intent));
     }
 
-    internal static void RegisterReceiver(Context context, BroadcastReceiver? receiver, IntentFilter? filter)
+    internal static void RegisterReceiver(Context context, BroadcastReceiver? receiver, IntentFilter? filter, bool exported, string? permission)
     {
         if (receiver is not null && filter is not null)
-            lock (_gate) _registered.Add((receiver, filter, context));
+            lock (_gate) _registered.Add((receiver, filter, context, exported, permission));
     }
 
     internal static void UnregisterReceiver(BroadcastReceiver? receiver)
