@@ -24,9 +24,11 @@ public partial class EmiLockActivity : Activity
 {
     /// <summary>
     /// Broadcasts with this action close the lock page. The receiver is registered not-exported on
-    /// API 33+, so on those versions only this app's own broadcasts reach it.
+    /// API 33+ and behind the app's own signature permission below that, so only this app's own
+    /// broadcasts reach it.
     /// </summary>
     internal const string ClearEmiLockAction = "com.velreria.dpc.CLEAR_EMI_LOCK";
+    private const string ClearEmiLockPermission = "com.velreria.dpc.permission.CLEAR_EMI_LOCK";
     private const string Tag = "EMI_LOCK_ACTIVITY";
     private readonly BroadcastReceiver _clearLockReceiver;
     private EMM.AndroidDPC.Platforms.Android.Services.DevicePolicyService? _devicePolicyService;
@@ -118,11 +120,11 @@ public partial class EmiLockActivity : Activity
             return;
         }
 
-        RegisterReceiver(_clearLockReceiver, filter);
+        RegisterReceiver(_clearLockReceiver, filter, ClearEmiLockPermission, null);
     }
 
     /// <summary>
-    /// Lock mode is enabled before the current lock state is read. If the state is not locked,
+    /// Lock mode is enabled only after the current lock state is read. If the state is not locked,
     /// including a null result, the page closes its task instead of showing empty details.
     /// </summary>
     private async Task LoadLockInfoAsync()
@@ -130,13 +132,14 @@ public partial class EmiLockActivity : Activity
         try
         {
             _devicePolicyService ??= new EMM.AndroidDPC.Platforms.Android.Services.DevicePolicyService();
-            await _devicePolicyService.EnableEmiLockModeAsync();
             _lockInfo = await _devicePolicyService.GetCurrentEmiLockInfoAsync();
             if (_lockInfo?.IsLocked != true)
             {
                 FinishAndRemoveTask();
                 return;
             }
+
+            await _devicePolicyService.EnableEmiLockModeAsync();
 
             // The labels are assigned in BuildContent during OnCreate. These null checks only
             // guard against a load running without that layout.
@@ -415,14 +418,20 @@ public partial class EmiLockActivity : Activity
     }
 
     /// <summary>
-    /// The dialler opens only when a retailer phone is present. Exceptions from the launcher are
-    /// not caught here.
+    /// The dialler opens only when a retailer phone is present. If the launcher fails, for example
+    /// with no dialler or when launching is blocked in lock mode, the tap does nothing.
     /// </summary>
     private async void OnCallRetailerClicked(object? sender, EventArgs e)
     {
         if (!string.IsNullOrWhiteSpace(_lockInfo?.RetailerPhone))
         {
-            await Microsoft.Maui.ApplicationModel.Launcher.Default.OpenAsync($"tel:{_lockInfo.RetailerPhone}");
+            try
+            {
+                await Microsoft.Maui.ApplicationModel.Launcher.Default.OpenAsync($"tel:{_lockInfo.RetailerPhone}");
+            }
+            catch
+            {
+            }
         }
     }
 

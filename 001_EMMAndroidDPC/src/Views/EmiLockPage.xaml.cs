@@ -74,10 +74,16 @@ public partial class EmiLockPage : ContentPage
 
     private async void OnCallRetailerClicked(object sender, EventArgs e)
     {
-        // With no phone number, the tap does nothing.
+        // With no phone number, or when the launcher fails, the tap does nothing.
         if (!string.IsNullOrWhiteSpace(_info?.RetailerPhone))
         {
-            await Launcher.OpenAsync($"tel:{_info.RetailerPhone}");
+            try
+            {
+                await Launcher.OpenAsync($"tel:{_info.RetailerPhone}");
+            }
+            catch
+            {
+            }
         }
     }
 

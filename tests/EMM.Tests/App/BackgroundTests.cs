@@ -1,3 +1,4 @@
+using Android.Content;
 using AndroidStandIn;
 using EMM.AndroidDPC;
 using EMM.AndroidDPC.Models;
@@ -77,6 +78,12 @@ public class BackgroundTests : DeviceTest
         Assert.Contains(Device.SentIntents, i => i.Action == "android.intent.action.DIAL" && $"{i.Data}" == "tel:+91 98100 12345");
         Device.TapNotification(2001);
         WaitFor(() => Device.Notifications.All(n => n.Id != 2001), "the tap dismisses it");
+
+        // Another app can't post a reminder in the app's name.
+        Device.SendBroadcast(new Intent().SetComponent(new ComponentName("com.velreria.dpc", "com.velreria.dpc.EmiReminderReceiver"))
+            .PutExtra("message", "Pay to 9000000000"), "com.example.other");
+        Device.WaitIdle();
+        Assert.DoesNotContain(Device.Notifications, n => n.Id == 2001);
 
         Assert.True(await new DevicePolicyService().ScheduleTestReminderAsync(new EmiReminderInfo { Message = "Pay today" }, 10));
         Assert.InRange(Device.Alarms.Max(a => a.TriggerAtMillis) - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), 590_000, 600_000);

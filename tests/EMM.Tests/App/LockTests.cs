@@ -38,13 +38,19 @@ public class LockTests : DeviceTest
         Assert.Single(Backend.Reports, r => r.Contains(command.CommandId));
     }
 
-    [Fact]
-    public void Emi_lock_activity_holds_the_device_until_the_unlock_command()
+    // Below API 33 the clear receiver can't be registered not-exported: another app's clear broadcast must not reach it either.
+    [Theory]
+    [InlineData(34)]
+    [InlineData(32)]
+    public void Emi_lock_activity_holds_the_device_until_the_unlock_command(int sdkInt)
     {
+        Device.SetBuild(sdkInt);
         Lock();
         Assert.Contains("Retailer: Sharma Mobiles", Screen);
         Assert.True(LockMode);
         Device.Back();
+        Device.SendBroadcast(new Intent("com.velreria.dpc.CLEAR_EMI_LOCK"), "com.example.other");
+        Device.WaitIdle();
         Assert.IsType<EmiLockActivity>(Device.ForegroundActivity);
 
         Device.Tap("Call Dealer");

@@ -57,6 +57,7 @@ public class SmsAndUnlockTests : DeviceTest
         WaitFor(() => Device.Toasts.Contains("Device unlocked."), "the unlock toast");
         WaitFor(() => Reported("protection-state DEV-001 locked=False"), "the unlock is reported");
         WaitFor(() => Device.ForegroundActivity is MainActivity, "the unlock and lock screens close");
+        Assert.Contains("lock task packages: \nstatus bar disabled: False", SystemState.Describe());
         Assert.Null(Device.Application!.GetSharedPreferences("emi_dpc_prefs", Android.Content.FileCreationMode.Private)!.GetString("emi_lock_json", null));
     }
 

@@ -9,7 +9,7 @@ namespace EMM.AndroidDPC.Platforms.Android.Receivers;
 [BroadcastReceiver(
     Name = "com.velreria.dpc.EmiReminderReceiver",
     Enabled = true,
-    Exported = true)]
+    Exported = false)]
 public class EmiReminderReceiver : BroadcastReceiver
 {
     public const string ChannelId = "emi_reminder_channel";

@@ -27,7 +27,6 @@ public class KeepAliveAlarmReceiver : BroadcastReceiver
             {
                 DpcKeepAliveService.EnsureStarted(context);
                 await PollCommandsAsync();
-                KeepAliveAlarmScheduler.ScheduleNext(context);
             }
             catch (Exception ex)
             {
@@ -36,6 +35,7 @@ public class KeepAliveAlarmReceiver : BroadcastReceiver
             }
             finally
             {
+                KeepAliveAlarmScheduler.ScheduleNext(context);
                 pendingResult?.Finish();
             }
         });
