@@ -99,9 +99,9 @@ public class OfflineUnlockActivity : Activity
 
     private static LinearLayout.LayoutParams Layout(int l = 0, int t = 0, int r = 0, int b = 0)
     {
-        var params0 = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
-        params0.SetMargins(l, t, r, b);
-        return params0;
+        var layoutParams = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
+        layoutParams.SetMargins(l, t, r, b);
+        return layoutParams;
     }
 
     /// <summary>
