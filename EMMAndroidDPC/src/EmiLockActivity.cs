@@ -104,7 +104,7 @@ public partial class EmiLockActivity : Activity
 
         // SetShowWhenLocked and SetTurnScreenOn exist only from API 27. The window flags above
         // cover older versions, and both are applied on newer ones.
-        if ((int)Build.VERSION.SdkInt >= 27)
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.OMr1)
         {
             SetShowWhenLocked(true);
             SetTurnScreenOn(true);
@@ -114,7 +114,7 @@ public partial class EmiLockActivity : Activity
     private void RegisterClearReceiver()
     {
         var filter = new IntentFilter(ClearEmiLockAction);
-        if ((int)Build.VERSION.SdkInt >= 33)
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu)
         {
             RegisterReceiver(_clearLockReceiver, filter, ReceiverFlags.NotExported);
             return;

@@ -122,7 +122,7 @@ public class MainActivity : MauiAppCompatActivity
     {
         // API 27+ uses the activity methods. Older versions fall back to the equivalent window
         // flags.
-        if ((int)Build.VERSION.SdkInt >= 27)
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.OMr1)
         {
             SetShowWhenLocked(true);
             SetTurnScreenOn(true);

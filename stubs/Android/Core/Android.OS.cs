@@ -1,7 +1,7 @@
 // Stand-in for Mono.Android's Android.OS types: Build facts the host sets, bundles, Handler and the parcel/binder interfaces.
 namespace Android.OS;
 
-public enum BuildVersionCodes { M = 23 }
+public enum BuildVersionCodes { M = 23, O = 26, OMr1 = 27, R = 30, Tiramisu = 33 }
 
 public class Build : Java.Lang.Object
 {

@@ -76,7 +76,7 @@ public class EmiReminderReceiver : BroadcastReceiver
 
     public static void CreateChannelIfNeeded(Context context)
     {
-        if ((int)global::Android.OS.Build.VERSION.SdkInt < 26)
+        if (Build.VERSION.SdkInt < BuildVersionCodes.O)
             return;
 
         var manager = (NotificationManager?)context.GetSystemService(Context.NotificationService);

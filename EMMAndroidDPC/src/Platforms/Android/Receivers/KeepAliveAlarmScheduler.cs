@@ -33,7 +33,7 @@ public static class KeepAliveAlarmScheduler
             if (alarmManager is null)
                 return;
 
-            if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.M)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 alarmManager.SetAndAllowWhileIdle(
                     AlarmType.RtcWakeup,

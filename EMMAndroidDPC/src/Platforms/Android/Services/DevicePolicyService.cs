@@ -223,7 +223,7 @@ public class DevicePolicyService : IDevicePolicyService
 
         if (string.IsNullOrWhiteSpace(info.FrpUserId))
             info.LastResultMessage = "FRP user id is missing.";
-        else if ((int)Build.VERSION.SdkInt < 30)
+        else if (Build.VERSION.SdkInt < BuildVersionCodes.R)
             info.LastResultMessage = "FRP policy needs Android 11 or later.";
         else
         {
@@ -365,7 +365,7 @@ public class DevicePolicyService : IDevicePolicyService
         var operation = PendingIntent.GetBroadcast(_context, ReminderRequestCode, BuildReminderIntent(reminder),
             PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable) ?? throw new InvalidOperationException("No pending intent");
         var triggerAt = DateTimeOffset.UtcNow.AddMinutes(Math.Max(0, delayMinutes)).ToUnixTimeMilliseconds();
-        if ((int)Build.VERSION.SdkInt >= 23)
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
             alarms.SetAndAllowWhileIdle(AlarmType.RtcWakeup, triggerAt, operation);
         else
             alarms.Set(AlarmType.RtcWakeup, triggerAt, operation);
@@ -423,7 +423,7 @@ public class DevicePolicyService : IDevicePolicyService
         if (_dpm is null || !IsDeviceOwner())
             return Task.FromResult(false);
 
-        var permissions = (int)Build.VERSION.SdkInt >= 33
+        var permissions = Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu
             ? CorePermissions.Append("android.permission.POST_NOTIFICATIONS")
             : CorePermissions;
         var granted = permissions

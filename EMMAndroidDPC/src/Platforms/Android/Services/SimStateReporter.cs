@@ -122,7 +122,7 @@ public static class SimStateReporter
 
     private static bool HasPhonePermission(Context context)
     {
-        if ((int)global::Android.OS.Build.VERSION.SdkInt < 23)
+        if (global::Android.OS.Build.VERSION.SdkInt < global::Android.OS.BuildVersionCodes.M)
             return true;
 
         return context.CheckSelfPermission(global::Android.Manifest.Permission.ReadPhoneState) == global::Android.Content.PM.Permission.Granted
